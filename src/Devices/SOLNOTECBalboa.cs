@@ -77,6 +77,26 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("Dispose " + Address);
             close();
         }
+        public void Start(string address, int port = defaultPort)
+        {
+            onConsole?.Invoke($"Start {address} {port}");
+            Address = address;
+            Port = port;
+            frames = new PCQueue<byte[]>("frames " + address, OnRxFrame) { onConsole = onConsole };
+            sendQueue = new PCQueue<byte[]>("send " + address, sendRaw) { onConsole = onConsole };
+            client = new SOLNOTECTcp(address, port)
+            {
+                onConsole = onConsole,
+                onConnected = starting,
+                onReceived = OnTx,
+                onDisconnected = stopping,
+                onInvalidAddress = badIP,
+                onNoAnswer = onTopsidePanelPowerup,
+                reconnectSeconds = reconnectSeconds,
+                answerSeconds = answerSeconds
+            };
+            client.Start();
+        }
         public void setConsole(Action<string> console)
         {
             onConsole = console;
@@ -920,7 +940,7 @@ namespace SOLNOTEC.Devices
             evaportBindings[device.ID] = () =>
             {
                 // The filter pump counts as running when pump 1 is on or circulation is on.
-                onOff.isOn = Status.Pump1 > 0 || Status.isCirculation;
+                onOff.isOn = Status.Pumps[0] > 0 || Status.isCirculation;
             };
             evaportBindings[device.ID]();
             return device;

@@ -12,6 +12,8 @@ namespace SOLNOTEC.Devices
         bool _isPriming;
         double? _temperature;
         double _target;
+        int _targetRaw;
+        int? _currentRaw;
         int _hour;
         int _min;
         int _heatMode;
@@ -48,6 +50,15 @@ namespace SOLNOTEC.Devices
 
         public double Target { get { return _target; } }
         void SetTarget(double b) { _target = b; }
+
+        public int TargetRaw { get { return _targetRaw; } }
+        void SetTargetRaw(int b) { _targetRaw = b; }
+
+        /// <summary>
+        /// Null when the spa has no reading (0xFF).
+        /// </summary>
+        public int? CurrentRaw { get { return _currentRaw; } }
+        void SetCurrentRaw(int? b) { _currentRaw = b; }
 
         public int Hour { get { return _hour; } }
         void SetHour(int b) { _hour = b; }
@@ -121,6 +132,8 @@ namespace SOLNOTEC.Devices
             // value.
             s.SetTemperature(d[2] != 0xFF ? (double?)(d[2] / divisor) : null);
             s.SetTarget(d[20] / divisor);
+            s.SetCurrentRaw(d[2] != 0xFF ? (int?)d[2] : null);
+            s.SetTargetRaw(d[20]);
             for (int i = 0; i < 4; i++)
             {
                 // Pumps 0-3 come from d[11] and pumps 4-7 from d[12], two bits each, lowest pair

@@ -1,5 +1,4 @@
 using System;
-using Crestron.DeviceDrivers.EntityModel;
 
 namespace SOLNOTEC.BaseClass.EntityModel
 {
