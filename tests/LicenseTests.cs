@@ -41,9 +41,9 @@ namespace Tests
             Environment.SetEnvironmentVariable("CRESTRON_HOMEVERSION", null);
             Assert.True(SOLNOTECHomeVersion.atLeast(1, 0, true));
             Assert.False(SOLNOTECHomeVersion.atLeast(1, 0, false));
-            Environment.SetEnvironmentVariable("CRESTRON_HOMEVERSION", "Version\r\n2.8.4,release 2.8");
-            Assert.Equal("2.8.4", SOLNOTECHomeVersion.version());
-            Assert.Equal((true, true, false, false), (SOLNOTECHomeVersion.atLeast(2, 8), SOLNOTECHomeVersion.atLeast(1, 9), SOLNOTECHomeVersion.atLeast(2, 9), SOLNOTECHomeVersion.atLeast(3, 0, true)));
+            Environment.SetEnvironmentVariable("CRESTRON_HOMEVERSION", "Version\r\n12.8.4,release 12.8.4");
+            Assert.Equal("12.8.4", SOLNOTECHomeVersion.version());
+            Assert.Equal((true, true, false, false), (SOLNOTECHomeVersion.atLeast(12, 8), SOLNOTECHomeVersion.atLeast(11, 9), SOLNOTECHomeVersion.atLeast(12, 9), SOLNOTECHomeVersion.atLeast(13, 0, true)));
         }
     }
 }

@@ -119,6 +119,10 @@ namespace Tests
             using StandInSpa again = new StandInSpa(port, 0, false, 0);
             Assert.True(waitFor(() => updates.Last(), 12));
             Assert.True(controller.Capabilities.poolController.parts.All(part => part.isAvailable));
+            again.Dispose();
+            Assert.True(waitFor(() => updates.Last() == false));
+            using StandInSpa statusOnly = new StandInSpa(port, 0, false, 0) { answersConfiguration = false };
+            Assert.True(waitFor(() => updates.Last(), 12));
         }
 
         [Fact]

@@ -532,6 +532,8 @@ namespace SOLNOTEC.Devices
             if (!Controller.isAvailable)
             {
                 setValuesAvailable(true);
+                // Availability coming back is a change by itself, even when the values match.
+                onUpdate?.Invoke(Controller);
             }
             setValues();
         }

@@ -68,8 +68,8 @@ namespace SOLNOTEC.License
                 Match matches = _matches(response);
                 onConsole?.Invoke($"SOLNOTEC.QueryHome(query={where} match={matches.Success}");
                 if (!matches.Success) { return; }
-                // Group 1 is the text between the prefix and the first comma. Major is the single
-                // digit just before the dot, so "12.3" gives major 2.
+                // Group 1 is the text between the prefix and the first comma. Major and minor are
+                // the first dotted number after it, so "12.3.4" gives major 12 and minor 3.
                 major = int.Parse(matches.Groups[2].Value);
                 minor = int.Parse(matches.Groups[3].Value);
                 homeVersion = matches.Groups[1].Value;
@@ -89,7 +89,7 @@ namespace SOLNOTEC.License
             string[] prefix = new string[] { "Version\r\n", "firmware\r\n" };
             foreach (string p in prefix)
             {
-                m = Regex.Match(text == null ? string.Empty : text, Regex.Escape(p) + "([^ ,]*),.*(\\d)\\.(\\d+)");
+                m = Regex.Match(text == null ? string.Empty : text, Regex.Escape(p) + "([^ ,]*),.*?(\\d+)\\.(\\d+)");
                 if (m.Success) { break; }
             }
             return m;

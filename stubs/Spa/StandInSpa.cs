@@ -42,6 +42,8 @@ namespace Stubs
         public TimeSpan clockOffset;
         public string name = "StandInSpa", mac = "00-15-27-5A-0B-17", model = "BP-STAND";
         public int firmwareMajor = 1, firmwareMinor = 12;
+        // A spa that leaves the configuration query unanswered shows itself by its status frames alone.
+        public bool answersConfiguration = true;
         public Action<string> onConsole;
         readonly TcpListener _listener;
         readonly UdpClient _discovery;
@@ -206,7 +208,7 @@ namespace Stubs
             {
                 switch (type)
                 {
-                    case 0x04:
+                    case 0x04 when answersConfiguration:
                         return frame(0xBF, 0x94, new byte[] { 0x02, 0x14, 0x80 }.Concat(mac.Split('-').Select(x => Convert.ToByte(x, 16))).Concat(new byte[] { 0, 0 }).ToArray());
                     case 0x11:
                         toggle(p[0]);
