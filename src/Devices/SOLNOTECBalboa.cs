@@ -508,7 +508,7 @@ namespace SOLNOTEC.Devices
         {
             // Identical consecutive status payloads are ignored, so values are only rebuilt when
             // the tub state actually changes.
-            if (lastStatus != null && ByteArthat.areEqual(payload, lastStatus))
+            if (lastStatus != null && ByteArray.areEqual(payload, lastStatus))
             {
                 return;
             }

@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace SOLNOTEC.Support
 {
-    public static class ByteArthat
+    public static class ByteArray
     {
         /// <summary>
         /// True when both arrays hold the same bytes in the same order.
