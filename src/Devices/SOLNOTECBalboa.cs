@@ -53,8 +53,8 @@ namespace SOLNOTEC.Devices
         private SOLNOTECPoolControllerDevice controller;
         private bool loaded;
         private bool syncClockEnabled = true;
-        private readonly Dictionary<string, Action> evaportBindings = new Dictionary<string, Action>();
-        private readonly object sync2 = new Object();
+        private readonly Dictionary<string, Action> valueBindings = new Dictionary<string, Action>();
+        private readonly object controllerSync = new Object();
         public SOLNOTECBalboa(SOLNOTECPoolControllerDevice controller = null)
         {
             Controller = controller;
@@ -88,7 +88,7 @@ namespace SOLNOTEC.Devices
             {
                 onConsole = onConsole,
                 onConnected = starting,
-                onReceived = OnTx,
+                onReceived = OnRx,
                 onDisconnected = stopping,
                 onInvalidAddress = badIP,
                 onNoAnswer = onTopsidePanelPowerup,
@@ -210,7 +210,7 @@ namespace SOLNOTEC.Devices
             sendQueue = null;
             frames?.Dispose();
             frames = null;
-            // Locked because OnTx appends to this buffer from the receive path.
+            // Locked because OnRx appends to this buffer from the receive path.
             lock (rxBuffer)
             {
                 rxBuffer.Clear();
@@ -339,7 +339,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Eight-bit checksum with polynomial 0x07 and start value 0xB5. Data bits are shifted in
         /// most-significant first. Eight zero bits are then flushed through before the final XOR
-        /// with 0x02. send() and OnTx must both pass the same range, from the length byte up to the
+        /// with 0x02. send() and OnRx must both pass the same range, from the length byte up to the
         /// byte before the checksum.
         /// </summary>
         public static byte crc(byte[] data, int offset, int count)
@@ -376,7 +376,7 @@ namespace SOLNOTEC.Devices
         }
         #endregion
         #region Frames
-        private void OnTx(byte[] bytes)
+        private void OnRx(byte[] bytes)
         {
             lock (rxBuffer)
             {
@@ -602,7 +602,7 @@ namespace SOLNOTEC.Devices
         private void buildController()
         {
             onConsole?.Invoke("buildController " + Address);
-            lock (sync2)
+            lock (controllerSync)
             {
                 if (Controller == null)
                 {
@@ -630,7 +630,7 @@ namespace SOLNOTEC.Devices
         private void updateController()
         {
             onConsole?.Invoke($"updateController {Address} equipment {Equipment}");
-            lock (sync2)
+            lock (controllerSync)
             {
                 SOLNOTECPoolController capability = Controller.Capabilities.poolController;
                 // Existing devices are indexed by ID, so a rebuild keeps the same device objects.
@@ -643,7 +643,7 @@ namespace SOLNOTEC.Devices
                 SOLNOTECBalboaEquipment layout = Equipment;
                 // Bindings are recreated together with the part list. Bindings for parts that no
                 // longer exist must not keep running.
-                evaportBindings.Clear();
+                valueBindings.Clear();
                 List<SOLNOTECBaseDevice> parts = new List<SOLNOTECBaseDevice>();
                 // Numbers are added to part names only when more than one unit of that kind is
                 // present.
@@ -726,7 +726,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("hasChanges " + Address);
             bool changed;
-            lock (sync2)
+            lock (controllerSync)
             {
                 // Change detection compares a text snapshot of every value before and after the
                 // bindings run. onUpdate therefore fires only when something visible changed.
@@ -734,7 +734,7 @@ namespace SOLNOTEC.Devices
                 // Bindings dereference Status, so they run only after a status has arrived.
                 if (Status != null)
                 {
-                    foreach (Action action in evaportBindings.Values)
+                    foreach (Action action in valueBindings.Values)
                     {
                         action();
                     }
@@ -769,7 +769,7 @@ namespace SOLNOTEC.Devices
         private void setValuesAvailable(bool available)
         {
             onConsole?.Invoke($"setValuesAvailable {Address} {available}");
-            lock (sync2)
+            lock (controllerSync)
             {
                 if (!isLoaded)
                 {
@@ -858,7 +858,7 @@ namespace SOLNOTEC.Devices
             };
             const string setpointTarget = "SetpointTarget";
             const string setpointActual = "SetpointActual";
-            evaportBindings[device.ID] = () =>
+            valueBindings[device.ID] = () =>
             {
                 SOLNOTECBalboaStatus statusFrame = Status;
                 SOLNOTECPoolPartValue target = targetValue, actual = actualValue;
@@ -871,7 +871,7 @@ namespace SOLNOTEC.Devices
                 setTemperature(target, range, statusFrame.TargetRaw, setpointTarget);
                 setTemperature(actual, range, statusFrame.CurrentRaw, setpointActual);
             };
-            evaportBindings[device.ID]();
+            valueBindings[device.ID]();
             return device;
         }
         private SOLNOTECRange rangeOf(SOLNOTECBalboaStatus s)
@@ -939,12 +939,12 @@ namespace SOLNOTEC.Devices
             SOLNOTECPoolPart part = device.Capabilities.poolPart;
             SOLNOTECPoolPartValue onOff = part.addValue("On/Off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, false);
             SOLNOTECPoolPartValue text = part.addValue("Text", SOLNOTECPoolValueKind.Text, SOLNOTECPoolPartRenderHint.Status, "On/Off", false);
-            evaportBindings[device.ID] = () =>
+            valueBindings[device.ID] = () =>
             {
                 // The filter pump counts as running when pump 1 is on or circulation is on.
                 onOff.isOn = Status.Pumps[0] > 0 || Status.isCirculation;
             };
-            evaportBindings[device.ID]();
+            valueBindings[device.ID]();
             return device;
         }
         private SOLNOTECPoolPartDevice createPartDevice(string id, string name, SOLNOTECPoolPartPartType type, Dictionary<string, SOLNOTECBaseDevice> existing)
@@ -1006,7 +1006,7 @@ namespace SOLNOTEC.Devices
                     }
                 };
             }
-            evaportBindings[device.ID] = () =>
+            valueBindings[device.ID] = () =>
             {
                 // A reported speed above the configured count is capped, so the label lookup stays
                 // inside the array.
@@ -1017,7 +1017,7 @@ namespace SOLNOTEC.Devices
                     speedValue.text = labels[speed];
                 }
             };
-            evaportBindings[device.ID]();
+            valueBindings[device.ID]();
             return device;
         }
         private void setSpeed(byte item, int speedCount, int current, int wanted)
@@ -1057,11 +1057,11 @@ namespace SOLNOTEC.Devices
                     Toggle(item, 1);
                 }
             };
-            evaportBindings[device.ID] = () =>
+            valueBindings[device.ID] = () =>
             {
                 onOff.isOn = getter();
             };
-            evaportBindings[device.ID]();
+            valueBindings[device.ID]();
             return device;
         }
         private SOLNOTECBaseDevice createCirculation(Dictionary<string, SOLNOTECBaseDevice> existing)
@@ -1070,11 +1070,11 @@ namespace SOLNOTEC.Devices
             SOLNOTECPoolPartDevice device = createPartDevice(id, "Pump Circulation", SOLNOTECPoolPartPartType.FilterPump, existing);
             SOLNOTECPoolPart part = device.Capabilities.poolPart;
             SOLNOTECPoolPartValue onOff = part.addValue("On/Off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, false);
-            evaportBindings[device.ID] = () =>
+            valueBindings[device.ID] = () =>
             {
                 onOff.isOn = Status.isCirculation;
             };
-            evaportBindings[device.ID]();
+            valueBindings[device.ID]();
             return device;
         }
         #endregion
