@@ -861,15 +861,13 @@ namespace SOLNOTEC.Devices
             valueBindings[device.ID] = () =>
             {
                 SOLNOTECBalboaStatus statusFrame = Status;
-                SOLNOTECPoolPartValue target = targetValue, actual = actualValue;
-                SOLNOTECPoolPartValue state = statusValue, slider = rangeValue, mode = modeValue;
-                state.text = statusFrame.HeatState > 0 ? "Heating" : "Idle";
-                state.verb = "IsStatus";
-                mode.text = statusFrame.HeatMode == 0 ? "Rest" : "Ready";
-                slider.text = statusFrame.isHighRange ? "High" : "Low";
+                statusValue.text = statusFrame.HeatState > 0 ? "Heating" : "Idle";
+                statusValue.verb = "IsStatus";
+                modeValue.text = statusFrame.HeatMode == 0 ? "Rest" : "Ready";
+                rangeValue.text = statusFrame.isHighRange ? "High" : "Low";
                 SOLNOTECRange range = rangeOf(statusFrame);
-                setTemperature(target, range, statusFrame.TargetRaw, setpointTarget);
-                setTemperature(actual, range, statusFrame.CurrentRaw, setpointActual);
+                setTemperature(targetValue, range, statusFrame.TargetRaw, setpointTarget);
+                setTemperature(actualValue, range, statusFrame.CurrentRaw, setpointActual);
             };
             valueBindings[device.ID]();
             return device;
@@ -967,15 +965,13 @@ namespace SOLNOTEC.Devices
         }
         private SOLNOTECBaseDevice createPump(int pump, string name, int speedCount, Dictionary<string, SOLNOTECBaseDevice> existing)
         {
-            int pumpNumber = pump;
-            byte item = (byte)(tPump1 + pumpNumber);
-            return createMotor($"Pump{pump + 1}", name, item, speedCount, () => Status.Pumps[pumpNumber], existing);
+            byte item = (byte)(tPump1 + pump);
+            return createMotor($"Pump{pump + 1}", name, item, speedCount, () => Status.Pumps[pump], existing);
         }
         private SOLNOTECBaseDevice createBlower(int blower, string name, int speedCount, Dictionary<string, SOLNOTECBaseDevice> existing)
         {
-            int blowerNumber = blower;
             return createMotor((blower == 0) ? "Blower" : $"Blower{blower + 1}",
-                name, (byte)(tBlower + blowerNumber), speedCount, () => Status.Blowers[blowerNumber], existing);
+                name, (byte)(tBlower + blower), speedCount, () => Status.Blowers[blower], existing);
         }
         private SOLNOTECBaseDevice createMotor(string id, string name, byte item, int speedCount, Func<int> getSpeed, Dictionary<string, SOLNOTECBaseDevice> existing)
         {
@@ -1034,13 +1030,12 @@ namespace SOLNOTEC.Devices
         }
         private SOLNOTECBaseDevice createLight(int light, string name, Dictionary<string, SOLNOTECBaseDevice> existing)
         {
-            int lightNumber = light;
             return createRelay(
                 $"Light{light + 1}",
                 name,
                 SOLNOTECPoolPartPartType.PoolLights,
-                (byte)(tLight1 + lightNumber),
-                () => Status.Lights[lightNumber],
+                (byte)(tLight1 + light),
+                () => Status.Lights[light],
                 existing);
         }
         private SOLNOTECBaseDevice createRelay(string id, string name, SOLNOTECPoolPartPartType type, byte item, Func<bool> getter, Dictionary<string, SOLNOTECBaseDevice> existing)
