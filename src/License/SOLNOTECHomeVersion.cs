@@ -64,9 +64,9 @@ namespace SOLNOTEC.License
             {
                 string response = string.Empty;
                 const string command = "HomeVersion";
-                bool where = CrestronConsole.SendControlSystemCommand(command, ref response);
-                Match matches = _matches(response);
-                onConsole?.Invoke($"SOLNOTEC.QueryHome(query={where} match={matches.Success}");
+                bool answered = CrestronConsole.SendControlSystemCommand(command, ref response);
+                Match matches = matchVersion(response);
+                onConsole?.Invoke($"SOLNOTEC.QueryHome(query={answered} match={matches.Success}");
                 if (!matches.Success) { return; }
                 // Group 1 is the text between the prefix and the first comma. Major and minor are
                 // the first dotted number after it, so "12.3.4" gives major 12 and minor 3.
@@ -80,7 +80,7 @@ namespace SOLNOTEC.License
             }
         }
 
-        private static Match _matches(string text)
+        private static Match matchVersion(string text)
         {
             onConsole?.Invoke("SOLNOTEC.Matches");
             Match m = Match.Empty;
